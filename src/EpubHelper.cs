@@ -17,8 +17,8 @@ namespace EpubSharpHelper
         private static ProgressCallBack progressCallBack;
         private static Assembly CurrentAssembly;
         /// <summary>
-        /// Reset to false at the start of each create call, so StopProcess affects only a run
-        /// already in progress.
+        /// Reset to false at the start of each create call and by InitSingleEpub, so StopProcess
+        /// affects only a run already in progress.
         /// </summary>
         public static bool IsCancelProcess = false;
 
@@ -130,42 +130,42 @@ namespace EpubSharpHelper
                     foreach (var image in images)
                     {
                         // Checked once before each image; a cancel ends the run with no file
-                        // written, but any "_1" copies already made stay on disk.
+                        // written.
                         if (IsCancelProcess)
                         {
                             return false;
                         }
 
                         {
-                            // The copy is named by replacing every dot in the full path, so a
-                            // dotted folder name changes the folder too; File.Copy throws if the
-                            // target already exists, so a second run over the same images fails.
-                            _tempImage = image.Replace(".", "_1.");
-                            File.Copy(image, _tempImage); 
+                            // The copy is a new temp file, deleted once the image is read.
+                            _tempImage = Path.GetTempFileName();
+                            File.Copy(image, _tempImage, true);
                         }
 
-                        //EX: c:\\page1.jpg return page1.jpg
-                        imageName = Path.GetFileName(_tempImage);
+                        // Every dot in the file name gets "_1": c:\\page1.jpg gives page1_1.jpg
+                        imageName = Path.GetFileName(image).Replace(".", "_1.");
 
                         Bitmap bm = new Bitmap(_tempImage, true);
                         MemoryStream imgMemoryStream = new MemoryStream();
                         bm.Save(imgMemoryStream, extension);
-                        // GetBuffer returns the whole internal buffer, which can be longer than
-                        // the saved image, so trailing zero bytes may be stored with it.
-                        epub.AddImageData(imageName, imgMemoryStream.GetBuffer());
+                        epub.AddImageData(imageName, imgMemoryStream.ToArray());
                         divString = divString + "<div class=\"page\">" 
                             + "<img src=\"" + System.Net.WebUtility.HtmlEncode(imageName) + "\" alt=\"\"/></div>" + Environment.NewLine;
 
-                        // Throws NullReferenceException if SetProcessProgressCallBack was never
-                        // called; the return value is ignored, so cancelling works only through
-                        // IsCancelProcess. Both arguments carry the same zero-based index.
-                        progressCallBack(i, i);
+                        // Skipped if SetProcessProgressCallBack was never called; the return value
+                        // is ignored, so cancelling works only through IsCancelProcess. Both
+                        // arguments carry the same zero-based index.
+                        if (progressCallBack != null)
+                        {
+                            progressCallBack(i, i);
+                        }
                         i++;
 
                         // Not inside a using block, so an exception while saving leaves the bitmap
                         // and the stream open.
                         imgMemoryStream.Close();
                         bm.Dispose();
+                        File.Delete(_tempImage);
                     }
                     //riplace All content
                     divString = divString.Replace("*<div class=\"page\">", "<div>");
@@ -256,11 +256,13 @@ namespace EpubSharpHelper
         }
 
         /// <summary>
-        /// Clears collected text and starts a new document; call again before each new book.
+        /// Clears collected text and the cancel flag and starts a new document; call again before
+        /// each new book.
         /// </summary>
         public static void InitSingleEpub()
         {
             divString = string.Empty;
+            IsCancelProcess = false;
 
             epub = new Epub.Document();
             epub.AddAuthor(CurrentEpubParameter.Author);
@@ -278,7 +280,6 @@ namespace EpubSharpHelper
         public static bool GenerateEpubFromFile(string ocrTextName)
         {
             bool isCreateEpub = false;
-            IsCancelProcess = false;
 
             try
             {
@@ -302,8 +303,7 @@ namespace EpubSharpHelper
         }
 
         /// <summary>
-        /// Does not reset IsCancelProcess, so a StopProcess after the last added file prevents
-        /// writing.
+        /// Does not reset IsCancelProcess, so a StopProcess after InitSingleEpub prevents writing.
         /// </summary>
         public static bool GenerateEpub()
         {

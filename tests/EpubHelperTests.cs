@@ -14,8 +14,8 @@ namespace EpubSharpHelper.Tests
 {
     public class EpubHelperTests
     {
-        // No dot in the folder name: the images job replaces every dot in a path
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "epubtest" + Guid.NewGuid().ToString("N"));
+        // A dot in the folder name: the images job must change only the file name
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "epub.test" + Guid.NewGuid().ToString("N"));
         private readonly string book;
 
         public EpubHelperTests()
@@ -106,9 +106,11 @@ namespace EpubSharpHelper.Tests
             Assert.NotEmpty(Entry("a_1.png"));
             Assert.NotEmpty(Entry("b_1.png"));
 
-            // The "_1" copies are still there, so the second run fails on the copy
-            Exception error = Assert.Throws<Exception>(() => EpubHelper.CreateEpubFromImages(images, ImageFormat.Png));
-            Assert.IsType<IOException>(error.InnerException);
+            // A second run over the same images, with no callback set, writes the book again
+            EpubHelper.SetProcessProgressCallBack(null);
+            File.Delete(book);
+            Assert.True(EpubHelper.CreateEpubFromImages(images, ImageFormat.Png));
+            Assert.Equal(2, calls.Count);
         }
 
         [Fact]
@@ -136,6 +138,7 @@ namespace EpubSharpHelper.Tests
             EpubHelper.InitSingleEpub();
             EpubHelper.GenerateEpubFromFile(WriteFile("one.txt", "first"));
             EpubHelper.StopProcess();
+            EpubHelper.GenerateEpubFromFile(WriteFile("two.txt", "second"));
             Assert.False(EpubHelper.GenerateEpub());
             Assert.False(File.Exists(book));
         }
