@@ -108,7 +108,6 @@ namespace EpubSharpHelper.Tests
 
             // A second run over the same images, with no callback set, writes the book again
             EpubHelper.SetProcessProgressCallBack(null);
-            File.Delete(book);
             Assert.True(EpubHelper.CreateEpubFromImages(images, ImageFormat.Png));
             Assert.Equal(2, calls.Count);
         }
