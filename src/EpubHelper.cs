@@ -149,7 +149,7 @@ namespace EpubSharpHelper
                         MemoryStream imgMemoryStream = new MemoryStream();
                         bm.Save(imgMemoryStream, extension);
                         epub.AddImageData(imageName, imgMemoryStream.ToArray());
-                        divString = divString + "<div class=\"page\">" 
+                        divString = divString + divTag 
                             + "<img src=\"" + System.Net.WebUtility.HtmlEncode(imageName) + "\" alt=\"\"/></div>" + Environment.NewLine;
 
                         // Skipped if SetProcessProgressCallBack was never called; the return value
