@@ -51,9 +51,9 @@ namespace EpubSharpHelper
         /// </summary>
         private static Stream GetResourceStream(string fileName)
         {
-            string assemblyName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Namespace;
+            string namespaceName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Namespace;
             System.Reflection.Assembly AssemblyInfo = System.Reflection.Assembly.GetExecutingAssembly();
-            string FullfileName = assemblyName + "." + fileName;
+            string FullfileName = namespaceName + "." + fileName;
             Stream stream = AssemblyInfo.GetManifestResourceStream(FullfileName);
             return stream;
         }
@@ -64,7 +64,7 @@ namespace EpubSharpHelper
         /// </summary>
         private static string FileToString(string fileName)
         {
-            string downInformation = string.Empty;
+            string fileContent = string.Empty;
 
             Stream st = GetResourceStream(fileName);
 
@@ -72,10 +72,10 @@ namespace EpubSharpHelper
             {
                 byte[] bt = new byte[st.Length];
                 st.Read(bt, 0, (int)st.Length);
-                downInformation = System.Text.Encoding.UTF8.GetString(bt);
+                fileContent = System.Text.Encoding.UTF8.GetString(bt);
             }
 
-            return downInformation;
+            return fileContent;
         }
 
         /// <summary>
