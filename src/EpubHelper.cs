@@ -54,8 +54,7 @@ namespace EpubSharpHelper
             string namespaceName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Namespace;
             System.Reflection.Assembly AssemblyInfo = System.Reflection.Assembly.GetExecutingAssembly();
             string FullfileName = namespaceName + "." + fileName;
-            Stream stream = AssemblyInfo.GetManifestResourceStream(FullfileName);
-            return stream;
+            return AssemblyInfo.GetManifestResourceStream(FullfileName);
         }
 
         /// <summary>
