@@ -14,7 +14,7 @@ namespace EpubSharpHelper.Tests
 {
     public class EpubHelperTests
     {
-        // A dot in the folder name: the images job must change only the file name
+        // A dot in the folder name: CreateEpubFromImages must change only the file name
         private readonly string folder = Path.Combine(Path.GetTempPath(), "epub.test" + Guid.NewGuid().ToString("N"));
         private readonly string book;
 
